@@ -1,0 +1,9 @@
+namespace Engine.Util
+{
+    public class SpatialCollection
+    {
+        public SpatialCollection() // constructor
+        {
+        }
+    }
+}
