@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 
 using static Engine.Input.InputManager;
 using static Engine.Input.GameCommand;
-using Engine.Extensions;
 
 namespace Engine
 {

@@ -11,7 +11,7 @@ namespace TileGame
     {
         bool keysHeld = true;
 
-        Resource.Font font;
+        Engine.Resource.Font font;
 
         Actor aUp;
         Actor aDown;

@@ -1,0 +1,13 @@
+using Engine.Util;
+
+namespace Engine.Resource
+{
+    public class StoryLibrary : ResourceLibrary<Story>
+    {
+        public override bool Load(string path)
+        {
+            Add(path, JsonHelper<Story>.Load(path));
+            return true;
+        }
+    }
+}
