@@ -37,7 +37,7 @@ namespace TileGame
             font = ResourceManager.Fonts.Get("pcsenior");
             Actor prototype = new Actor(this).SetFont(font).SetColor(new Color(84, 107, 116)).SetAlignment(Align.TopCenter);
             aPrompt = CloneActor(prototype).SetPosition(DisplayManager.CenterX, DisplayManager.CenterY - 10);
-            aMessage = CloneActor(prototype).SetPosition(DisplayManager.CenterX, DisplayManager.CenterY + 10).SetColor(Color.White);
+            aMessage = CloneActor(prototype).SetPosition(DisplayManager.CenterX, DisplayManager.CenterY + 10).SetColor(new Color(200, 60, 80));
 
             // The commands start unbound, so bindings can swap keys with each other.
             foreach (GameCommand command in commands)

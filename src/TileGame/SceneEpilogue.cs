@@ -113,7 +113,7 @@ namespace TileGame {
             if (a > maxRadius) {
                 maxRadius = a;
             }
-            dx = 0;
+            dx = midX;
             a = dx * dx + dy * dy;
             if (a > maxRadius) {
                 maxRadius = a;

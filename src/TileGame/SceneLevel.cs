@@ -2872,9 +2872,9 @@ namespace TileGame
         /// </summary>
         private void ResumeTagCommands(string from, string who = null)
         {
-            // The loop ends only when the queue is empty. It depends on a tag that pauses again
-            // changing the program's state (talking or walking) rather than spinning here. A
-            // resumed tag that returns false stays at the front with its new bookmark.
+            // The loop goes on while the tag at the front finishes. A resumed tag that returns
+            // false has parked itself on its next walk or talk: it stays at the front with its
+            // new bookmark, and the loop stops until that walk or talk ends.
             while( commandQueue.Count > 0 )
             {
                 // Bookmark points at the walk or talk that paused the tag; one past it is the
@@ -2883,6 +2883,10 @@ namespace TileGame
                 if( DoTagCommands(commandQueue[0], commandQueue[0].Bookmark, true) )
                 {
                     commandQueue.RemoveAt(0);
+                }
+                else
+                {
+                    break;
                 }
             }
         }
