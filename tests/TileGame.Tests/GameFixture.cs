@@ -78,7 +78,7 @@ namespace TileGame.Tests
                 done.Wait();
             }
             if (error != null)
-                throw new Exception(error.Message, error);
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         /// <summary>
