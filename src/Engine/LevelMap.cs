@@ -100,16 +100,13 @@ namespace Engine
             GridHeight = file.Grid.GetLength(1);
             Grid = file.Grid;
             EntityGrid = file.EntityGrid;
-            TagGrid = new Tag[GridWidth, GridHeight];
-            foreach (Tag tag in file.loadedTags)
-            {
-                TagGrid[tag.I, tag.J] = tag;
-            }
             Regions = file.Regions;
             Barriers = new List<Entity>();
+            TagGrid = new Tag[GridWidth, GridHeight];
             TagSearch = new Dictionary<string, List<Tag>>();
             foreach (Tag tag in file.loadedTags)
             {
+                TagGrid[tag.I, tag.J] = tag;
                 AddToSearch(tag);
             }
             foreach (Region region in Regions)
