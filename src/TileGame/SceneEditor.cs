@@ -92,7 +92,7 @@ namespace TileGame
         /// <summary>
         /// Shares the display setup with Show, then loads the level named in the constructor and
         /// builds every editor actor. LevelMap has to be assigned before anything that reads
-        /// TileMap sizes or the grid. oldPath is saved here because save, load and play point
+        /// TileMap sizes or the grid. oldPath is saved here because save, load, play and Show point
         /// LevelMap.FilePath at another file for a moment and then restore it to this value.
         /// </summary>
         public void Start()
@@ -146,7 +146,8 @@ namespace TileGame
         }
         /// <summary>
         /// Runs when the scene comes back into view, for example after a test play. The level is
-        /// reloaded from its file, so edits that were not saved or played are dropped.
+        /// reloaded from the file of the current name, the one just played, so edits that were not
+        /// saved or played are dropped.
         /// </summary>
         public void Show()
         {
@@ -154,7 +155,9 @@ namespace TileGame
             DisplayManager.GameScale = 2f;
             DisplayManager.SetBase(540, 360);
             DisplayManager.EditorMode = true;
+            LevelMap.FilePath = Path.Combine(Path.GetDirectoryName(oldPath), currentName + Path.GetExtension(oldPath));
             LevelMap.Reload();
+            LevelMap.FilePath = oldPath;
             Reload();
         }
 

@@ -40,12 +40,16 @@ namespace TileGame.Tests
                 Assert.True(File.Exists(saved));
                 Assert.Equal(26, ResourceManager.LevelMaps.Get("editor-test").GridWidth);
 
+                // A wall where the map "first" has floor: the play-test saves it to editor-test,
+                // and the editor comes back on editor-test, not on first.
+                editor.LevelMap.Grid[2, 1] = 2;
                 game.Frames(2, Keys.LeftControl, Keys.LeftShift, Keys.P);
                 Assert.IsType<SceneLevel>(game.Top());
                 Assert.Equal(270, DisplayManager.GameWidth);
                 game.Frames(2, Keys.LeftControl, Keys.LeftShift, Keys.E);
                 Assert.Same(editor, game.Top());
                 Assert.Equal(540, DisplayManager.GameWidth);
+                Assert.Equal(2, editor.LevelMap.Grid[2, 1]);
 
                 game.Press(Keys.Escape, Keys.Down, Keys.Enter);
                 Assert.IsType<SceneMenu>(game.Top());
