@@ -3384,25 +3384,15 @@ namespace TileGame
                 return Math.Max(Math.Abs(player.X - fuyuList[i, 0]), Math.Abs(player.Y - fuyuList[i, 1]));
             }
         }
+        /// <summary>
+        /// Takes the push blocks standing in the regions named name out of the level. Barriers with
+        /// negative Lifespan are kept, and no tile is touched.
+        /// </summary>
         private void ClearRegion(string name)
         {
-        }
-
-        /// <summary>
-        /// Restores the current puzzle region to the startup snapshot. It rebuilds puzzle and heart
-        /// blocks, resets the tags inside, puts out unlocked lamps and moves the player to the
-        /// "&lt;puzzle&gt;-respawn" tag.
-        /// </summary>
-        private void ResetPuzzle()
-        {
-            if( currentPuzzle == null )
-            {
-                return;
-            }
-            frame = 0;
             foreach(Region region in LevelMap.Regions)
             {
-                if(region.Tag.Name != currentPuzzle )
+                if(region.Tag.Name != name )
                 {
                     continue;
                 }
@@ -3424,6 +3414,28 @@ namespace TileGame
                         LevelMap.Barriers.RemoveAt(i);
                         i--;
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Restores the current puzzle region to the startup snapshot. It rebuilds puzzle and heart
+        /// blocks, resets the tags inside, puts out unlocked lamps and moves the player to the
+        /// "&lt;puzzle&gt;-respawn" tag.
+        /// </summary>
+        private void ResetPuzzle()
+        {
+            if( currentPuzzle == null )
+            {
+                return;
+            }
+            frame = 0;
+            ClearRegion(currentPuzzle);
+            foreach(Region region in LevelMap.Regions)
+            {
+                if(region.Tag.Name != currentPuzzle )
+                {
+                    continue;
                 }
                 int firstI = region.X / LevelMap.TileMap.TileWidth;
                 int firstJ = region.Y / LevelMap.TileMap.TileHeight;

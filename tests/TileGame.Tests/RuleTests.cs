@@ -125,6 +125,28 @@ namespace TileGame.Tests
         }
 
         [Fact]
+        public void ClearTakesTheRegionsPushBlocksOnly()
+        {
+            game.Run(() =>
+            {
+                SceneManager.Start(new SceneLevel());
+                SceneLevel level = (SceneLevel)game.Top();
+                List<Entity> barriers = level.LevelMap.Barriers;
+                // puzzle1 holds the puzzle block at (8, 2) and a heart block at (10, 5); the heart
+                // block at (3, 3) stands outside it.
+                Entity inside = barriers.Find(b => b.X == 256 && b.Y == 64);
+                Assert.NotNull(inside);
+                Assert.Contains(barriers, b => b.X == 320 && b.Y == 160);
+
+                GameFixture.Call(level, "DoTagCommands", new Tag("go: clear puzzle1", true), 0, false);
+                Assert.DoesNotContain(inside, barriers);
+                Assert.DoesNotContain(inside.Actor, level.ActorList);
+                Assert.DoesNotContain(barriers, b => b.X == 320 && b.Y == 160);
+                Assert.Contains(barriers, b => b.X == 96 && b.Y == 96 && b.Label == "pushblock");
+            });
+        }
+
+        [Fact]
         public void ReloadRebuildsTheMapAndSaveKeepsIt()
         {
             game.Run(() =>
