@@ -37,6 +37,7 @@ namespace Engine
         private float frameTime;
         private Font font;
         private string text;
+        private static int lastSceneID;
 
         public Scene Scene { get => scene; set => scene = value; }
         public float X { get => x; set => x = value; }
@@ -64,7 +65,10 @@ namespace Engine
         /// Render and MeasureString.
         /// </summary>
         public int LineSpacing { get; set; }
-        public int SceneID { get; set; }
+        /// <summary>
+        /// Unique to each actor, clones included, so it settles ties in the draw order.
+        /// </summary>
+        public int SceneID { get; set; } = ++lastSceneID;
         public bool UseAltCoords { get; set; }
         public float AltX { get; set; }
         public float AltY { get; set; }
@@ -276,7 +280,10 @@ namespace Engine
 
             if (texture != null)
             {
+                // Alignment goes by the drawn area: Width x Height when either is set, else the
+                // texture's natural size.
                 Vector2 size = new Vector2(texture.Width, texture.Height);
+                if (width != 0 || height != 0) size = new Vector2(width, height);
                 Vector2 position = GetDisplayPosition(size);
 
                 // With Width and Height both zero, the texture is drawn once at its natural size.
@@ -462,11 +469,14 @@ namespace Engine
         }
 
         /// <summary>
-        /// Shallow copy: the clone shares Scene, Texture, Sprite and Font with the original.
+        /// Shallow copy: the clone shares Scene, Texture, Sprite and Font with the original, and
+        /// gets a SceneID of its own.
         /// </summary>
         public Actor Clone()
         {
-            return (Actor)MemberwiseClone();
+            Actor clone = (Actor)MemberwiseClone();
+            clone.SceneID = ++lastSceneID;
+            return clone;
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Engine
         {
             //If there's no movement or the camera is at the final position
             //or they are in the same pixel, just set it there
-            if (X == x || Y == y || SamePixel(X, Y, x, y))
+            if ((X == x && Y == y) || SamePixel(X, Y, x, y))
             {
                 X = x;
                 Y = y;

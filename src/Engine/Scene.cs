@@ -129,12 +129,7 @@ namespace Engine
             sort = (e1.X).CompareTo( e2.X );
             if (sort != 0) return sort;
 
-            // If the SceneIDs match, bump the first one so they differ
-            if( e1.SceneID == e2.SceneID )
-            {
-                e1.SceneID++;
-            }
-            // Finally if everything else fails compare SceneID
+            // Finally if everything else fails compare SceneID, which differs between actors
             return (e1.SceneID).CompareTo( e2.SceneID );
         }
     }

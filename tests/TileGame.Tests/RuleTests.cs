@@ -8,8 +8,8 @@ using Xunit;
 namespace TileGame.Tests
 {
     /// <summary>
-    /// The rules the level jobs rest on: collision, the tag text, tag conditions and gates, and
-    /// the map file.
+    /// The rules the level jobs rest on: collision, the tag text, tag conditions and gates, the
+    /// draw order, and the map file.
     /// </summary>
     [Collection("Game")]
     public class RuleTests
@@ -144,6 +144,22 @@ namespace TileGame.Tests
                 Assert.DoesNotContain(barriers, b => b.X == 320 && b.Y == 160);
                 Assert.Contains(barriers, b => b.X == 96 && b.Y == 96 && b.Label == "pushblock");
             });
+        }
+
+        [Fact]
+        public void SortingKeepsTiedActorsInOneOrder()
+        {
+            // Clones at one place tie on every key but SceneID.
+            Scene scene = new Scene();
+            Actor first = scene.NewActor();
+            for (int i = 0; i < 4; i++)
+            {
+                scene.CloneActor(first);
+            }
+            scene.SortActors();
+            List<Actor> order = new List<Actor>(scene.ActorList);
+            scene.SortActors();
+            Assert.Equal(order, scene.ActorList);
         }
 
         [Fact]
