@@ -870,8 +870,8 @@ namespace TileGame
             if (hoverTag != null && drawMode == 1)
             {
                 mark.Color = Color.Red;
-                mark.X = hoverTag.I * LevelMap.TileMap.TileWidth;
-                mark.Y = hoverTag.J * LevelMap.TileMap.TileHeight;
+                mark.X = selectionI * LevelMap.TileMap.TileWidth;
+                mark.Y = selectionJ * LevelMap.TileMap.TileHeight;
                 mark.Render(gameTime);
             }
 

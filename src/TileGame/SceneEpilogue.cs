@@ -125,6 +125,7 @@ namespace TileGame {
         }
 
         public void Stop() {
+            maskedCard?.Dispose();
         }
 
         public void Show() {
@@ -301,6 +302,7 @@ namespace TileGame {
         private void UpdateEpilogue(float delta, bool silent = false) {
 
             camY = ((camTargetY - camY) * 0.06f + camY);
+            Camera.Y = (int)camY;
 
             epilogueTimer -= delta;
             if (skip) epilogueTimer = 0;

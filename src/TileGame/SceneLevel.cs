@@ -326,6 +326,7 @@ namespace TileGame
         public void Stop()
         {
             SoundManager.StopSound("wind1");
+            darknessMask.Dispose();
         }
         //REINITIALIZE STATE
         public void Show()
@@ -2065,7 +2066,7 @@ namespace TileGame
                 // Near-diagonal motion (axes within 10% of each other) keeps the current facing if
                 // that facing still fits the motion. This stops the sprite flickering between two
                 // directions.
-                if( absDirX != 0 && absDirY != 0 && absDirX - absDirY < absDirX * 0.1f )
+                if( absDirX != 0 && absDirY != 0 && Math.Abs(absDirX - absDirY) < absDirX * 0.1f )
                 {
                     if( dirX >= 0 && animation[1] == "right" )
                     {
@@ -2229,6 +2230,8 @@ namespace TileGame
                 }
             }
             spriteBatch.End();
+            spriteBatch.Dispose();
+            multiplyBlend.Dispose();
 
             DisplayManager.StartDrawing();
             if( healthBar != null )
@@ -2811,7 +2814,6 @@ namespace TileGame
             {
                 ShowTalk(command);
             }
-            promptLine = null;
         }
         private void DoOption1()
         {

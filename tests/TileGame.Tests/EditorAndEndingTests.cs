@@ -84,6 +84,10 @@ namespace TileGame.Tests
                 SceneManager.Start(new SceneEpilogue("good"));
                 SceneEpilogue ending = (SceneEpilogue)game.Top();
                 game.Frames(1);
+                // The camera keeps the middle of the typed text at the middle of the screen.
+                game.Frames(120);
+                Actor text = GameFixture.Get<Actor>(ending, "epilogueText");
+                Assert.InRange(text.Y + text.MeasureString().Y / 2 - ending.Camera.Y, DisplayManager.CenterY - 10, DisplayManager.CenterY + 10);
                 for (int i = 0; i < 3600 && !(GameFixture.Get<int>(ending, "mode") == 2 && GameFixture.Get<float>(ending, "endCardTimer") == 0); i++)
                 {
                     game.Frames(1, Keys.Space);

@@ -195,6 +195,13 @@ namespace TileGame.Tests
                 Assert.Equal(128, Get("player").Y);
                 Assert.DoesNotContain(puzzleBlock, level.LevelMap.Barriers);
                 Assert.Contains(level.LevelMap.Barriers, b => b.Actor.AnimationName == "puzzleblock" && b.X == 256 && b.Y == 64);
+
+                // A story that ends by naming a story with options offers those options.
+                GameFixture.Set(level, "story", new Story { Lines = { new StoryLine { Message = "Stuck?", Command = "need-help-prompt" } } });
+                game.Press(Keys.Enter);
+                Assert.Equal("need-help-prompt", Story());
+                game.Press(Keys.Up, Keys.Enter);
+                Assert.Equal("need-help-yes", Story());
             });
         }
 
