@@ -360,8 +360,8 @@ namespace Engine
                 if (width > 0)
                 {
                     string str = BuildString();
-                    Vector2 sizee = font.MeasureString(str);
-                    Vector2 position = GetDisplayPosition(sizee);
+                    Vector2 size = font.MeasureString(str);
+                    Vector2 position = GetDisplayPosition(size);
                     font.Render(str, position.X, position.Y, color);
                 }
                 else
@@ -420,8 +420,8 @@ namespace Engine
             bool eol = false;
             if (text.Length > 0)
             {
-                char at = text[text.Length - 1];
-                if (at == '\n' || at == '\r')
+                char last = text[text.Length - 1];
+                if (last == '\n' || last == '\r')
                     eol = true;
             }
 

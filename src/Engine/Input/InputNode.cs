@@ -148,8 +148,8 @@ namespace Engine.Input
                 }
                 else
                 {
-                    var healedTime = heldTime + (float)gameTime.ElapsedGameTime.TotalSeconds;
-                    if (tickCount == 1 && healedTime >= 0.5f)
+                    var newHeldTime = heldTime + (float)gameTime.ElapsedGameTime.TotalSeconds;
+                    if (tickCount == 1 && newHeldTime >= 0.5f)
                     {
                         // Initial repeat delay has passed
                         ticked = true;
@@ -157,21 +157,21 @@ namespace Engine.Input
                         // Restarts the timer from this frame's elapsed time, capped. With 0.48s
                         // held and 1/60s frames, 0.4967 does not tick but 0.5134 does, leaving
                         // heldTime at about 0.0167.
-                        heldTime = Math.Min(healedTime - heldTime, 0.2f);
+                        heldTime = Math.Min(newHeldTime - heldTime, 0.2f);
                     }
-                    else if (tickCount > 1 && healedTime >= 0.08f)
+                    else if (tickCount > 1 && newHeldTime >= 0.08f)
                     {
                         // Continual repeat
                         ticked = true;
                         tickCount += 1;
                         // The cap keeps one long frame from carrying more than one repeat interval
                         // forward.
-                        heldTime = Math.Min(healedTime - heldTime, 0.08f);
+                        heldTime = Math.Min(newHeldTime - heldTime, 0.08f);
                     }
                     else
                     {
                         // No repeat, just accumulate held time
-                        heldTime = healedTime;
+                        heldTime = newHeldTime;
                     }
                 }
             }

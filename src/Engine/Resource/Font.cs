@@ -51,7 +51,7 @@ namespace Engine.Resource
             this.spriteFont = spriteFont;
             // Characters missing from the font are drawn and measured as '?' instead of making
             // DrawString or MeasureString throw.
-            this.spriteFont.DefaultCharacter = new char?('?');
+            this.spriteFont.DefaultCharacter = '?';
         }
 
         /// <summary>
