@@ -54,8 +54,8 @@ namespace TileGame.Objects
 		
 		public ConfirmBox AddOption(string message, System.Action action)
 		{
-			// Index of the focused label; the unfocused label follows at f+1.
-			var f = actorList.Count;
+			// Index of the focused label; the unfocused label follows at focusedIndex+1.
+			var focusedIndex = actorList.Count;
 			string text;
 			// An empty option gets an empty focused label instead of "> <".
 			if (message == "")
@@ -64,7 +64,7 @@ namespace TileGame.Objects
 				text = "> " + message + " <";
 			actorList.Add(this.text.Clone().SetText(text).SetPosition(menuX, menuY).SetColor(focusColor));
 			actorList.Add(this.text.Clone().SetText(message).SetPosition(menuX, menuY).SetColor(unfocusColor));
-			selector.Add(actorList[f], actorList[f+1], action,null,null);
+			selector.Add(actorList[focusedIndex], actorList[focusedIndex+1], action,null,null);
 			
 			menuY += 13;
 			return this;

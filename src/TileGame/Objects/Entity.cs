@@ -123,24 +123,24 @@ namespace TileGame.Objects
             bool result = true;
             float dx;
             float dy;
-            float m;
+            float distance;
             float cnt;
             float adx;
             float ady;
 
             dx = newX - actor.X;
             dy = newY - actor.Y;
-            m = (float)Math.Sqrt(dx * dx + dy * dy);
+            distance = (float)Math.Sqrt(dx * dx + dy * dy);
             // A target more than 100 units away is taken in one StepTo jump instead of being
             // walked, and true is returned whatever StepTo reports.
-            if (m > 100) {
+            if (distance > 100) {
                     StepTo(newX, newY);
                     return true;
             }
 
             // At zero distance adx and ady are NaN, but neither the loop nor the remainder step
             // runs, so the actor does not move.
-            cnt = (float)Math.Sqrt(dx * dx + dy * dy);
+            cnt = distance;
 
             // Now handles going over tile boundaries
             adx = dx / cnt;
@@ -218,30 +218,30 @@ namespace TileGame.Objects
 
         public Entity Clone()
         {
-            Entity b;
+            Entity clone;
 
             // The shallow copy shares Catcher and Target with the original. Only Actor is
             // replaced, so positions stay independent.
-            b = (Entity)MemberwiseClone();
-            b.Age = 0;
-            b.Actor = Actor.Clone();
+            clone = (Entity)MemberwiseClone();
+            clone.Age = 0;
+            clone.Actor = Actor.Clone();
 
-            return b;
+            return clone;
         }
 
         public Entity Clone(Scene scene)
         {
-            Entity b;
+            Entity clone;
 
-            b = (Entity)MemberwiseClone();
-            b.Age = 0;
-            b.Actor = Actor.Clone();
-            b.Actor.Scene = scene;
+            clone = (Entity)MemberwiseClone();
+            clone.Age = 0;
+            clone.Actor = Actor.Clone();
+            clone.Actor.Scene = scene;
 
             // Each call adds another actor to the scene.
-            scene.ActorList.Add(b.Actor);
+            scene.ActorList.Add(clone.Actor);
 
-            return b;
+            return clone;
         }
 
         public bool StepProjectile(GameTime gameTime)

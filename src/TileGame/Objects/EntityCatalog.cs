@@ -52,7 +52,7 @@ namespace TileGame.Objects
 		{
 			MenuHeart = new Entity(new Actor().SetTexture("buttonhover"));
 			
-			Player = new Entity(new Actor().SetSprite("kokoro", (string)null).SetLayer(0));
+			Player = new Entity(new Actor().SetSprite("kokoro", null).SetLayer(0));
 			Player.Collision = true;
 			Player.Label = "player";
 			
