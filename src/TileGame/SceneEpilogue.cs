@@ -99,24 +99,24 @@ namespace TileGame {
             }
             // maxRadius is the distance from the circle's centre to the farthest screen corner.
             // Growing the mask to that size uncovers every pixel of the end picture.
-            int a, b;
+            int cornerSquared;
             int dx = midX;
             int dy = midY;
             maxRadius = dx * dx + dy * dy;
             dx = DisplayManager.GameWidth - midX;
-            a = dx * dx + dy * dy;
-            if (a > maxRadius) {
-                maxRadius = a;
+            cornerSquared = dx * dx + dy * dy;
+            if (cornerSquared > maxRadius) {
+                maxRadius = cornerSquared;
             }
             dy = DisplayManager.GameHeight - midY;
-            a = dx * dx + dy * dy;
-            if (a > maxRadius) {
-                maxRadius = a;
+            cornerSquared = dx * dx + dy * dy;
+            if (cornerSquared > maxRadius) {
+                maxRadius = cornerSquared;
             }
             dx = midX;
-            a = dx * dx + dy * dy;
-            if (a > maxRadius) {
-                maxRadius = a;
+            cornerSquared = dx * dx + dy * dy;
+            if (cornerSquared > maxRadius) {
+                maxRadius = cornerSquared;
             }
             // The search above compares squared distances, so the square root is taken only once
             // here. Adding 1 makes up for the truncation, so the last corner pixel still falls
@@ -157,7 +157,7 @@ namespace TileGame {
             }
 
             float delta = (float)gameTime.ElapsedGameTime.TotalSeconds;
-            float smod = delta * 180;
+            float scrollStep = delta * 180;
             if (paused) {
                 if (InputManager.JustPressed(GameCommand.Pause) || InputManager.JustPressed(GameCommand.MenuCancel)) {
                     Unpause();
@@ -190,15 +190,15 @@ namespace TileGame {
                     camY += delta * 20;
                 }
                 if (InputManager.Held(GameCommand.MenuUp)) {
-                    camY -= smod;
+                    camY -= scrollStep;
                     timeout = 1.8f;
                 }
                 if (InputManager.Held(GameCommand.MenuDown)) {
-                    camY += smod;
+                    camY += scrollStep;
                     timeout = 1.8f;
                 }
                 if (InputManager.Held(GameCommand.Skip)) {
-                    camY += smod * 5;
+                    camY += scrollStep * 5;
                 }
                 if (camY < 0) {
                     camY = 0;
@@ -345,8 +345,7 @@ namespace TileGame {
                         // appended, so nextLine holds the final layout. The visible text is then
                         // typed out character by character toward it.
                         Actor simulatedActor = epilogueText.Clone();
-                        string s = epilogueText.Text;
-                        s = simulatedActor.BuildString();
+                        string s = simulatedActor.BuildString();
                         // A space separates messages unless the existing text already ends in a
                         // line break.
                         if (s.Length > 0) {

@@ -30,15 +30,10 @@ namespace TileGame
         {
 			SoundManager.PlayMusic("title",1,true);
             menu = new Selector(ChangeSelection);
-            int menuX = DisplayManager.CenterX;
-            int menuY = DisplayManager.CenterY + 22;
 
-			
 			//Main Title
-			menuX = 263;
-			menuY = 104;
-			Color focusColor = new Color(255, 207, 86);
-			Color unfocusColor = new Color(0, 0, 0);
+			int menuX = 263;
+			int menuY = 104;
 			
 			// The title heart is entry 0 of the selector and opens the editor, so it is selectable
 			// but never chosen by default.
@@ -134,11 +129,7 @@ namespace TileGame
 			{
 				// Clamped so the card stops sliding once fadeOut passes 1 but the scene has not
 				// yet switched at 1.2.
-				float alpha = (float)Math.Min(fadeOut,1);
-				
-				Color bgColor = new Color(84,107,116);
-				Color fillColor = new Color(bgColor.R*alpha/255f,bgColor.G*alpha/255f,bgColor.B*alpha/255f,alpha);
-				Color lineColor = new Color(alpha,alpha,alpha,alpha);
+				float alpha = Math.Min(fadeOut,1);
 				
 				// The card slides in from the right: at alpha 0.25 and a width of 320, offset is
 				// 240 and only the rightmost 80 columns of the card are drawn.

@@ -91,10 +91,10 @@ namespace TileGame
 		
         public void Render(GameTime gameTime)
         {
-			float logoAlpha = (float)Math.Min(((float)timer),1);
+			float logoAlpha = Math.Min((float)timer,1);
 			float menuAlpha = 0f;
 			if (loaded)
-				menuAlpha = (float)Math.Min(((float)(timer - cutoff)),1);
+				menuAlpha = Math.Min((float)(timer - cutoff),1);
 			
 			DisplayManager.SpriteBatch.Draw(logo, Vector2.Zero, new Color(logoAlpha,logoAlpha,logoAlpha,logoAlpha));
 			if (timer > 1)
