@@ -54,12 +54,12 @@ namespace TileGame
         private int drawMode;
 
         /// <summary>
-        /// Palette row of the current brush: 0 is the tile row, 1 is the entity row. drawingEntity
+        /// Palette row of the current brush: 0 is the tile row, 1 is the entity row. drawingColumn
         /// is the column in that row, so it is a tile index when drawingRow is 0 and an
         /// EntityCatalog.EntityTypes index when it is 1.
         /// </summary>
         private int drawingRow = 0;
-        private int drawingEntity = 1;
+        private int drawingColumn = 1;
         private bool levelChanged = false;
 
         private Actor topMarker, bottomMarker, leftMarker, rightMarker;
@@ -308,19 +308,13 @@ namespace TileGame
                     StartNewLevel();
                 }
             }
-            // A bitwise & on two bools gives the same result as && here. Both keys must be held.
-            if (control & shift)
+            if (control && shift)
             {
                 if (InputManager.JustPressed(GameCommand.Play))
                 {
                     PlayLevel();
                 }
             }
-            
-            // These are the tile sheet's size in tiles. Nothing below reads them.
-            int cols = tileMapImage.Texture.Width / LevelMap.TileMap.TileWidth;
-            int rows = tileMapImage.Texture.Height / LevelMap.TileMap.TileHeight;
-
             
             // Holding Control turns off all pointer editing, so the Control shortcuts cannot also
             // paint.
@@ -405,9 +399,9 @@ namespace TileGame
                             if (drawMode == 0)
                             {
                                 if (drawingRow == 0)
-                                    LevelMap.Grid[selectionI, selectionJ] = drawingEntity;
+                                    LevelMap.Grid[selectionI, selectionJ] = drawingColumn;
                                 else
-                                    LevelMap.EntityGrid[selectionI, selectionJ] = EntityCatalog.EntityTypes[drawingEntity].ID;
+                                    LevelMap.EntityGrid[selectionI, selectionJ] = EntityCatalog.EntityTypes[drawingColumn].ID;
                                 levelChanged = true;
                             }
                             else if(drawMode == 1)
@@ -626,7 +620,7 @@ namespace TileGame
             tileSelectBox.Y = iSelectPY * LevelMap.TileMap.TileHeight + paletteY;
 
             //Position it in entity box
-            entitySelectBox.X = drawingEntity * LevelMap.TileMap.TileWidth + paletteX - LevelMap.TileMap.TileWidth;
+            entitySelectBox.X = drawingColumn * LevelMap.TileMap.TileWidth + paletteX - LevelMap.TileMap.TileWidth;
             entitySelectBox.Y = drawingRow * LevelMap.TileMap.TileHeight + paletteY;
 
             // Only clicks on the palette strip, or on the single row just above it, can pick a
@@ -636,12 +630,12 @@ namespace TileGame
                 if (iSelectPY == 0 && iSelectPX >= 0 && iSelectPX < LevelMap.TileMap.Tiles.Length)
                 {
                     drawingRow = iSelectPY;
-                    drawingEntity = iSelectPX;
+                    drawingColumn = iSelectPX;
                 }
                 else if (iSelectPY == 1 && iSelectPX >= 0 && iSelectPX < EntityCatalog.EntityTypes.Count)
                 {
                     drawingRow = iSelectPY;
-                    drawingEntity = iSelectPX;
+                    drawingColumn = iSelectPX;
                 }
             }
 
@@ -1306,19 +1300,19 @@ namespace TileGame
         public void AutocropLevel()
         {
             var grid = LevelMap.Grid;
-            var entity = LevelMap.EntityGrid;
-            int t = 0;
-            int b = 0;
-            int l = 0;
-            int r = 0;
+            var entities = LevelMap.EntityGrid;
+            int top = 0;
+            int bottom = 0;
+            int left = 0;
+            int right = 0;
             bool empty;
             for (int i = 0; i < LevelMap.GridWidth; i++)
             {
-                l = i;
+                left = i;
                 empty = true;
                 for (int j = 0; j < LevelMap.GridHeight; j++)
                 {
-                    if (grid[i, j] != 0 || entity[i, j] != 0)
+                    if (grid[i, j] != 0 || entities[i, j] != 0)
                     {
                         empty = false;
                         break;
@@ -1329,11 +1323,11 @@ namespace TileGame
             }
             for (int i = LevelMap.GridWidth - 1; i >= 0; i--)
             {
-                r = LevelMap.GridWidth - i - 1;
+                right = LevelMap.GridWidth - i - 1;
                 empty = true;
                 for (int j = 0; j < LevelMap.GridHeight; j++)
                 {
-                    if (grid[i, j] != 0 || entity[i, j] != 0)
+                    if (grid[i, j] != 0 || entities[i, j] != 0)
                     {
                         empty = false;
                         break;
@@ -1345,11 +1339,11 @@ namespace TileGame
 
             for (int j = 0; j < LevelMap.GridHeight; j++)
             {
-                t = j;
+                top = j;
                 empty = true;
                 for (int i = 0; i < LevelMap.GridWidth; i++)
                 {
-                    if (grid[i, j] != 0 || entity[i, j] != 0)
+                    if (grid[i, j] != 0 || entities[i, j] != 0)
                     {
                         empty = false;
                         break;
@@ -1360,11 +1354,11 @@ namespace TileGame
             }
             for (int j = LevelMap.GridHeight - 1; j >= 0; j--)
             {
-                b = LevelMap.GridHeight - j - 1;
+                bottom = LevelMap.GridHeight - j - 1;
                 empty = true;
                 for (int i = 0; i < LevelMap.GridWidth; i++)
                 {
-                    if (grid[i, j] != 0 || entity[i, j] != 0)
+                    if (grid[i, j] != 0 || entities[i, j] != 0)
                     {
                         empty = false;
                         break;
@@ -1374,7 +1368,7 @@ namespace TileGame
                     break;
             }
 
-            Resize(-t, -b, -l, -r);
+            Resize(-top, -bottom, -left, -right);
         }
         /// <summary>
         /// Keeps the camera center inside the level rectangle, from 0 to the width or height in
