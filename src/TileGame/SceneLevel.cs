@@ -95,7 +95,7 @@ namespace TileGame
         Actor fileButtons;
         bool editing;
         bool debugMode;
-        bool gottaGoFast = false;
+        bool debugDash = false;
         HashSet<string> tagSet;
         List<Tag> commandQueue;
         RenderTarget2D darknessMask;
@@ -181,10 +181,10 @@ namespace TileGame
             talkText = new Entity(NewActor().SetFont("pcsenior").SetColor(new Color(84, 107, 116)).SetLayer(12).SetAbsolute(true));
             talkText.Actor.Width = 212;
             optionBox = new List<Entity>();
-            Entity entity1 = new Entity(new Actor().SetTexture("option_box").SetLayer(11).SetAbsolute(true));
-            optionBox.Add(entity1.Clone(this));
-            optionBox.Add(entity1.Clone(this));
-            optionBox.Add(entity1.Clone(this));
+            Entity optionBoxTemplate = new Entity(new Actor().SetTexture("option_box").SetLayer(11).SetAbsolute(true));
+            optionBox.Add(optionBoxTemplate.Clone(this));
+            optionBox.Add(optionBoxTemplate.Clone(this));
+            optionBox.Add(optionBoxTemplate.Clone(this));
             optionText = new List<Entity>();
             optionText.Add(talkText.Clone(this));
             optionText.Add(talkText.Clone(this));
@@ -547,15 +547,15 @@ namespace TileGame
             {
                 moveStep = 0;
             }
-            gottaGoFast = false;
+            debugDash = false;
             if( debugMode )
             {
                 if( Keyboard.GetState().IsKeyDown(Keys.D0) )
                 {
-                    gottaGoFast = true;
+                    debugDash = true;
                 }
             }
-            if( gottaGoFast )
+            if( debugDash )
             {
                 moveStep = delta * 250;
                 fuyu.Solid = false;
@@ -585,42 +585,42 @@ namespace TileGame
             // Input is ignored while a script walks the player.
             if (!player.Walking)
             {
-                float DX = 0;
-                float DY = 0;
+                float dx = 0;
+                float dy = 0;
 
                 if( InputManager.Held(GameCommand.Up) )
                 {
-                    DY -= 1;
+                    dy -= 1;
                     playerDirection = "up";
                 }
                 if( InputManager.Held(GameCommand.Down) )
                 {
-                    DY += 1;
+                    dy += 1;
                     playerDirection = "down";
                 }
                 if( InputManager.Held(GameCommand.Left) )
                 {
-                    DX -= 1;
+                    dx -= 1;
                     playerDirection = "left";
                 }
                 if( InputManager.Held(GameCommand.Right) )
                 {
-                    DX += 1;
+                    dx += 1;
                     playerDirection = "right";
                 }
 
                 // Dividing by the length keeps diagonal speed equal to straight speed. A length of
                 // 0 is replaced by 1 to avoid dividing by zero.
-                float magnitude = (float)Math.Sqrt( DX * DX + DY * DY );
+                float magnitude = (float)Math.Sqrt( dx * dx + dy * dy );
                 if( magnitude == 0 )
                 {
                     magnitude = 1;
                 }
-                DX = DX * moveStep / magnitude;
-                DY = DY * moveStep / magnitude;
+                dx = dx * moveStep / magnitude;
+                dy = dy * moveStep / magnitude;
 
-                newX += DX;
-                newY += DY;
+                newX += dx;
+                newY += dy;
 
                 if( canAttack && InputManager.Held(GameCommand.Action1) && fanTimer <= 0 )
                 {
@@ -695,7 +695,7 @@ namespace TileGame
             }
             // Without the debug dash, vertical and horizontal moves are made separately so the
             // player can slide along a wall instead of stopping dead.
-            if( gottaGoFast )
+            if( debugDash )
             {
                 player.X = newX;
                 player.Y = newY;
@@ -808,8 +808,6 @@ namespace TileGame
                     // Only a lone pushed block moves, so pushing two blocks at once does nothing.
                     if( pushing == 1 && barrier.Pushing )
                     {
-                        CollisionBox box1 = player.Actor.Sprite.CollisionBox;
-                        CollisionBox box2 = barrier.Actor.Sprite.CollisionBox;
                         // Each direction requires the others to be released, so a diagonal press
                         // never pushes a block.
                         if( InputManager.Held(GameCommand.Up) )
@@ -938,14 +936,14 @@ namespace TileGame
                                 float centerX = barrier.X + 16;
                                 float centerY = barrier.Y + 16;
                                 TileMap tileMap = LevelMap.TileMap;
-                                int BX = (int)(centerX / tileMap.TileWidth);
-                                int BY = (int)(centerY / tileMap.TileHeight);
-                                if( centerX >= 0 && BX < LevelMap.GridWidth && centerY >= 0 && BY < LevelMap.GridHeight && LevelMap.Grid[BX, BY] == LevelMap.GetTileByName("hole") )
+                                int holeI = (int)(centerX / tileMap.TileWidth);
+                                int holeJ = (int)(centerY / tileMap.TileHeight);
+                                if( centerX >= 0 && holeI < LevelMap.GridWidth && centerY >= 0 && holeJ < LevelMap.GridHeight && LevelMap.Grid[holeI, holeJ] == LevelMap.GetTileByName("hole") )
                                 {
-                                    LevelMap.Grid[BX, BY] = LevelMap.GetTileByName("hole_full");
+                                    LevelMap.Grid[holeI, holeJ] = LevelMap.GetTileByName("hole_full");
                                     barrier.Solid = false;
                                     barrier.Visible = false;
-                                    DoTagCommands(BX, BY);
+                                    DoTagCommands(holeI, holeJ);
                                     SoundManager.PlaySound("StoneInHole");
                                 }
                             }
@@ -1425,19 +1423,19 @@ namespace TileGame
                     Entity bullet;
                     float dirX = player.X - letty.X;
                     float dirY = player.Y - letty.Y;
-                    float _magnitude = (float)Math.Sqrt(dirX * dirX + dirY * dirY);
+                    float magnitude = (float)Math.Sqrt(dirX * dirX + dirY * dirY);
                     float targetX = dirX * 2 + letty.X;
                     float targetY = dirY * 2 + letty.Y;
                     // Too close to the player, the mirror point is pushed out to 120 px so the
-                    // pair does not start right on top of the player. _magnitude of 0 (standing on
+                    // pair does not start right on top of the player. magnitude of 0 (standing on
                     // the player) would divide by zero.
-                    if( _magnitude < 60 )
+                    if( magnitude < 60 )
                     {
-                        targetX = dirX * 60 / _magnitude * 2 + letty.X;
-                        targetY = dirY * 60 / _magnitude * 2 + letty.Y;
+                        targetX = dirX * 60 / magnitude * 2 + letty.X;
+                        targetY = dirY * 60 / magnitude * 2 + letty.Y;
                     }
-                    float dirToVX = dirX / _magnitude * 30;
-                    float dirToVY = dirY / _magnitude * 30;
+                    float dirToVX = dirX / magnitude * 30;
+                    float dirToVY = dirY / magnitude * 30;
                     bullet = MakeBullet(EntityCatalog.Icicle, letty.X, letty.Y, dirToVX, dirToVY, 8);
                     if( type < 0.333 )
                     {
@@ -1448,7 +1446,7 @@ namespace TileGame
                         bullet.Actor.AnimationName = "diamond2";
                     }
                     // TravelSpan limits each shot to the distance between Letty and the player.
-                    bullet.TravelSpan = _magnitude;
+                    bullet.TravelSpan = magnitude;
                     bullet = MakeBullet(EntityCatalog.Icicle, targetX, targetY, -dirToVX, -dirToVY, 8);
                     if( type < 0.333 )
                     {
@@ -1458,7 +1456,7 @@ namespace TileGame
                     {
                         bullet.Actor.AnimationName = "diamond2";
                     }
-                    bullet.TravelSpan = _magnitude;
+                    bullet.TravelSpan = magnitude;
                 }
                 lettyTimer += delta;
                 if( currentBossHP < currentBossMaxHP * 2 / 3 )
@@ -1529,14 +1527,14 @@ namespace TileGame
                         posX = lettyRegion.X + phiCycle * lettyRegion.Width;
                         posY = lettyRegion.Y - (float)rand.NextDouble() * 32;
                     }
-                    double ta = rand.NextDouble() * 0.3 + 0.3;
+                    double ringStep = rand.NextDouble() * 0.3 + 0.3;
                     double type = rand.NextDouble();
                     double tb = rand.NextDouble();
                     float mag = 0.6f;
                     // The ring's step is random, between 0.3 and 0.6 rad. mag flips sign on each
                     // shot, so the speeds alternate between 8.6 and 7.4 around a downward drift of
                     // 30.
-                    for(double theta = 0; theta < 6.282; theta += ta )
+                    for(double theta = 0; theta < 6.282; theta += ringStep )
                     {
                         mag *= -1;
                         float bulletX = (float)Math.Cos(theta) * (8 + mag);
@@ -1729,9 +1727,9 @@ namespace TileGame
                         cirnoBulletTimer = 0;
                         for( double theta = -0.75; theta <= 0.75; theta += 0.4 )
                         {
-                            float _dirX = (float)(Math.Cos(theta));
-                            float _dirY = (float)(Math.Sin(theta));
-                            Entity bullet = MakeBullet(EntityCatalog.Icicle, cirno.X, cirno.Y, _dirX * -75 + (float)rand.NextDouble() * 10, _dirY * 25, 8);
+                            float dirX = (float)(Math.Cos(theta));
+                            float dirY = (float)(Math.Sin(theta));
+                            Entity bullet = MakeBullet(EntityCatalog.Icicle, cirno.X, cirno.Y, dirX * -75 + (float)rand.NextDouble() * 10, dirY * 25, 8);
                             if( rand.NextDouble() < 0.333 )
                             {
                                 bullet.Actor.AnimationName = "diamond1";
@@ -1829,10 +1827,8 @@ namespace TileGame
                         }
                         fuyuFollow[followLength - 1, 0] = player.X;
                         fuyuFollow[followLength - 1, 1] = player.Y;
-                        float newFX = fuyuFollow[0, 0];
-                        float newFY = fuyuFollow[0, 1];
-                        fuyu.X = newFX;
-                        fuyu.Y = newFY;
+                        fuyu.X = fuyuFollow[0, 0];
+                        fuyu.Y = fuyuFollow[0, 1];
                     }
                 }
             }
@@ -1883,12 +1879,12 @@ namespace TileGame
                         break;
                     }
                 }
-                int N;
+                int tile;
                 {
-                    N = LevelMap.Grid[i, j];
+                    tile = LevelMap.Grid[i, j];
                     if( pressed )
                     {
-                        if( N == LevelMap.GetTileByName("plate") )
+                        if( tile == LevelMap.GetTileByName("plate") )
                         {
                             LevelMap.Grid[i, j] = LevelMap.GetTileByName("plate_down");
                             DoTagCommands(i, j);
@@ -1901,7 +1897,7 @@ namespace TileGame
                             }
                         }
                     }
-                    else if( !pressed && N == LevelMap.GetTileByName("plate_down") )
+                    else if( !pressed && tile == LevelMap.GetTileByName("plate_down") )
                     {
                         LevelMap.Grid[i, j] = LevelMap.GetTileByName("plate");
                         DoTagCommands(i, j);
@@ -1929,44 +1925,38 @@ namespace TileGame
             float moveStep = 60 * delta;
 
             Vector2 target = entity.WalkTarget;
-            float newFX = target.X;
-            float newFY = target.Y;
+            float targetX = target.X;
+            float targetY = target.Y;
             if( entity.WalkMode == 1 || entity.WalkMode == 3 )
             {
-                newFY = entity.Y;
+                targetY = entity.Y;
             }
             if( entity.WalkMode == 2 || entity.WalkMode == 4 )
             {
-                newFX = entity.X;
+                targetX = entity.X;
             }
 
-            float fuyuDirX = newFX - entity.X;
-            float fuyuDirY = newFY - entity.Y;
-            float gumby = (float)Math.Sqrt(fuyuDirX * fuyuDirX + fuyuDirY * fuyuDirY) ;
+            float dirX = targetX - entity.X;
+            float dirY = targetY - entity.Y;
+            float distance = (float)Math.Sqrt(dirX * dirX + dirY * dirY) ;
 
-            if( gumby == 0 || gottaGoFast )
+            if( distance == 0 || debugDash )
             {
                 TryWalkEnd(entity);
                 return;
             }
             else
             {
-                if( gumby > moveStep )
+                if( distance > moveStep )
                 {
-                    fuyuDirX = fuyuDirX / gumby * moveStep;
-                    fuyuDirY = fuyuDirY / gumby * moveStep;
+                    dirX = dirX / distance * moveStep;
+                    dirY = dirY / distance * moveStep;
                 }
 
-                float oldFX = entity.X;
-                float oldFY = entity.Y;
-                float newFuyuX = entity.X + fuyuDirX;
-                float newFuyuY = entity.Y + fuyuDirY;
-                {
-                    entity.X = newFuyuX;
-                    entity.Y = newFuyuY;
-                }
+                entity.X += dirX;
+                entity.Y += dirY;
 
-                if( gumby <= moveStep )
+                if( distance <= moveStep )
                 {
                     TryWalkEnd(entity);
                 }
@@ -2048,10 +2038,10 @@ namespace TileGame
         /// Chooses walk or stand plus a direction from this frame's motion, or turns toward target
         /// when one is given.
         /// </summary>
-        private void SetSpriteDirection(Entity entity, float newFX, float newFY, Entity target = null )
+        private void SetSpriteDirection(Entity entity, float newX, float newY, Entity target = null )
         {
-            float oldFX = entity.OldX;
-            float oldFY = entity.OldY;
+            float oldX = entity.OldX;
+            float oldY = entity.OldY;
             string[] animation = entity.Actor.AnimationName.Split('_');
 
             string direction = "down";
@@ -2059,8 +2049,8 @@ namespace TileGame
             bool keepCurrent = false;
             if( target == null )
             {
-                float dirX = newFX - oldFX;
-                float dirY = newFY - oldFY;
+                float dirX = newX - oldX;
+                float dirY = newY - oldY;
                 float absDirX = Math.Abs(dirX);
                 float absDirY = Math.Abs(dirY);
                 // Near-diagonal motion (axes within 10% of each other) keeps the current facing if
@@ -2090,7 +2080,7 @@ namespace TileGame
             {
                 if( target == null )
                 {
-                    direction = GetSpriteDirection(oldFX, oldFY, newFX, newFY);
+                    direction = GetSpriteDirection(oldX, oldY, newX, newY);
                 }
                 else
                 {
@@ -2099,7 +2089,7 @@ namespace TileGame
             }
             // Standing still keeps the last facing, unless a target is given; then the entity
             // turns to face it.
-            if( newFX == oldFX && newFY == oldFY )
+            if( newX == oldX && newY == oldY )
             {
                 if( keepCurrent )
                 {
@@ -2130,12 +2120,12 @@ namespace TileGame
         /// The larger axis wins. A tie, including no motion, falls to the vertical branch, and zero
         /// motion gives "up".
         /// </summary>
-        private string GetSpriteDirection(float oldFX, float oldFY, float newFX, float newFY)
+        private string GetSpriteDirection(float oldX, float oldY, float newX, float newY)
         {
             string dir;
-            if( Math.Abs(newFX - oldFX) > Math.Abs(newFY - oldFY) )
+            if( Math.Abs(newX - oldX) > Math.Abs(newY - oldY) )
             {
-                if( newFX > oldFX )
+                if( newX > oldX )
                 {
                     dir = "right";
                 }
@@ -2146,7 +2136,7 @@ namespace TileGame
             }
             else
             {
-                if( newFY > oldFY )
+                if( newY > oldY )
                 {
                     dir = "down";
                 }
@@ -2161,12 +2151,12 @@ namespace TileGame
         public void Render(GameTime gameTime)
         {
             DisplayManager.SpriteBatch.End();
-            GraphicsDevice G = DisplayManager.Game.GraphicsDevice;
-            G.SetRenderTarget(darknessMask);
-            G.Clear(new Color(0, 0, 0));
+            GraphicsDevice graphicsDevice = DisplayManager.Game.GraphicsDevice;
+            graphicsDevice.SetRenderTarget(darknessMask);
+            graphicsDevice.Clear(new Color(0, 0, 0));
             // The light map is built by taking the brightest colour at each pixel (Max), so
             // overlapping lights do not add up into white.
-            BlendState multiplyBlend = new BlendState()
+            BlendState maxBlend = new BlendState()
             {
                 AlphaBlendFunction = BlendFunction.Min,
                 AlphaSourceBlend = Blend.One,
@@ -2175,22 +2165,22 @@ namespace TileGame
                 ColorSourceBlend = Blend.One,
                 ColorDestinationBlend = Blend.One
             };
-            SpriteBatch spriteBatch = new SpriteBatch(G);
-            spriteBatch.Begin(SpriteSortMode.Deferred, multiplyBlend);
+            SpriteBatch spriteBatch = new SpriteBatch(graphicsDevice);
+            spriteBatch.Begin(SpriteSortMode.Deferred, maxBlend);
             //Render the light map
-            foreach( Entity lamp in bullets )
+            foreach( Entity bullet in bullets )
             {
-                if( lamp.Label == "flare" || lamp.Label == "flare2" )
+                if( bullet.Label == "flare" || bullet.Label == "flare2" )
                 {
-                    DrawLight(spriteBatch, 64, lamp.X - 16, lamp.Y - 16, new Color(255, 128, 0));
+                    DrawLight(spriteBatch, 64, bullet.X - 16, bullet.Y - 16, new Color(255, 128, 0));
                 }
-                if( lamp.Actor.AnimationName == "tear1" || lamp.Actor.AnimationName == "tear2" )
+                if( bullet.Actor.AnimationName == "tear1" || bullet.Actor.AnimationName == "tear2" )
                 {
-                    DrawLight(spriteBatch, 32, lamp.X, lamp.Y, new Color(255, 128, 0));
+                    DrawLight(spriteBatch, 32, bullet.X, bullet.Y, new Color(255, 128, 0));
                 }
-                if( lamp.Actor.AnimationName == "diamond1" || lamp.Actor.AnimationName == "diamond2" )
+                if( bullet.Actor.AnimationName == "diamond1" || bullet.Actor.AnimationName == "diamond2" )
                 {
-                    DrawLight(spriteBatch, 32, lamp.X, lamp.Y, new Color(255, 128, 0));
+                    DrawLight(spriteBatch, 32, bullet.X, bullet.Y, new Color(255, 128, 0));
                 }
             }
             if( lampCharge >= 1 )
@@ -2231,7 +2221,7 @@ namespace TileGame
             }
             spriteBatch.End();
             spriteBatch.Dispose();
-            multiplyBlend.Dispose();
+            maxBlend.Dispose();
 
             DisplayManager.StartDrawing();
             if( healthBar != null )
@@ -2309,10 +2299,10 @@ namespace TileGame
             RenderActors(gameTime);
             if( !talking && !player.Walking )
             {
-                float i = (float)(Math.Cos(gameTime.TotalGameTime.TotalSeconds * 1.6) * 3);
+                float bob = (float)(Math.Cos(gameTime.TotalGameTime.TotalSeconds * 1.6) * 3);
                 if( bombHint && fuyu.Following )
                 {
-                    RenderHint("Bomb!", 25, 33 + i, true);
+                    RenderHint("Bomb!", 25, 33 + bob, true);
                 }
                 if( attackHint )
                 {
@@ -2320,7 +2310,7 @@ namespace TileGame
                     {
                         if( barrier.Label == "iceblock" && Math.Max(Math.Abs(barrier.X - player.X), Math.Abs(barrier.Y - player.Y)) < DisplayManager.GameHeight )
                         {
-                            RenderHint("Attack!", barrier.X - 16, barrier.Y + i + 16, false);
+                            RenderHint("Attack!", barrier.X - 16, barrier.Y + bob + 16, false);
                         }
                     }
                 }
@@ -2400,15 +2390,15 @@ namespace TileGame
         /// </summary>
         public LevelMap GenerateLevel(string name, string tilemap)
         {
-            LevelMap temp;
-            ResourceManager.LevelMaps.EmptyMap(name, tilemap, out temp);
-            temp.GridWidth = 15;
-            temp.GridHeight = 15;
-            int[,] G = new int[temp.GridWidth, temp.GridHeight];
-            int impenetrable = temp.GetTileByName("rock");
-            for( int i = 0; i < temp.GridWidth; i++ )
+            LevelMap level;
+            ResourceManager.LevelMaps.EmptyMap(name, tilemap, out level);
+            level.GridWidth = 15;
+            level.GridHeight = 15;
+            int[,] grid = new int[level.GridWidth, level.GridHeight];
+            int impenetrable = level.GetTileByName("rock");
+            for( int i = 0; i < level.GridWidth; i++ )
             {
-                for( int j = 0; j < temp.GridHeight; j++ )
+                for( int j = 0; j < level.GridHeight; j++ )
                 {
                     if( rand.NextDouble() < 0.8 )
                     {
@@ -2434,59 +2424,59 @@ namespace TileGame
                         {
                             type = "pebble";
                         }
-                        G[i, j] = temp.GetTileByName(type);
+                        grid[i, j] = level.GetTileByName(type);
                     }
                     else
                     {
-                        G[i, j] = impenetrable;
+                        grid[i, j] = impenetrable;
                     }
                 }
             }
-            for( int i = 0; i < temp.GridWidth; i++ )
+            for( int i = 0; i < level.GridWidth; i++ )
             {
-                for( int j = 0; j < temp.GridHeight; j++ )
+                for( int j = 0; j < level.GridHeight; j++ )
                 {
-                    if(G[i, j] == impenetrable)
+                    if(grid[i, j] == impenetrable)
                     {
                         if( i > 0 )
                         {
-                            G[i - 1, j] = impenetrable;
+                            grid[i - 1, j] = impenetrable;
                             if( j > 0 )
                             {
-                                G[i - 1, j - 1] = impenetrable;
+                                grid[i - 1, j - 1] = impenetrable;
                             }
                         }
                         if( j > 0 )
                         {
-                            G[i, j - 1] = impenetrable;
+                            grid[i, j - 1] = impenetrable;
                         }
                     }
                 }
             }
-            for( int i = 0; i < temp.GridWidth; i++ )
+            for( int i = 0; i < level.GridWidth; i++ )
             {
-                for( int j = 0; j < temp.GridHeight; j++ )
+                for( int j = 0; j < level.GridHeight; j++ )
                 {
                     string type = "rock";
-                    if( G[i, j] == impenetrable )
+                    if( grid[i, j] == impenetrable )
                     {
                         bool N = false;
                         bool S = false;
                         bool W = false;
                         bool E = false;
-                        if( i == 0 || temp.TileMap.Tiles[G[i - 1, j]].Type == "rock" )
+                        if( i == 0 || level.TileMap.Tiles[grid[i - 1, j]].Type == "rock" )
                         {
                             W = true;
                         }
-                        if( i == temp.GridWidth - 1 || temp.TileMap.Tiles[G[i + 1, j]].Type == "rock" )
+                        if( i == level.GridWidth - 1 || level.TileMap.Tiles[grid[i + 1, j]].Type == "rock" )
                         {
                             E = true;
                         }
-                        if( j == 0 || temp.TileMap.Tiles[G[i, j - 1]].Type == "rock" )
+                        if( j == 0 || level.TileMap.Tiles[grid[i, j - 1]].Type == "rock" )
                         {
                             N = true;
                         }
-                        if( j == temp.GridHeight - 1 || temp.TileMap.Tiles[G[i, j + 1]].Type == "rock" )
+                        if( j == level.GridHeight - 1 || level.TileMap.Tiles[grid[i, j + 1]].Type == "rock" )
                         {
                             S = true;
                         }
@@ -2530,12 +2520,12 @@ namespace TileGame
                         {
                             type = "rock-b";
                         }
-                        G[i, j] = temp.GetTileByName(type);
+                        grid[i, j] = level.GetTileByName(type);
                     }
                 }
             }
-            temp.Grid = G;
-            return temp;
+            level.Grid = grid;
+            return level;
         }
         /// <summary>
         /// Clears the talk widgets, re-shows the bullets and clears input so the closing key press
@@ -2590,7 +2580,7 @@ namespace TileGame
         private void ShowTalk(bool silent = false)
         {
             StopAnimations();
-            if( gottaGoFast )
+            if( debugDash )
             {
                 line = story.Lines.Count;
             }
@@ -2729,15 +2719,15 @@ namespace TileGame
                     Action selectEvent;
                     if( i == 0 )
                     {
-                        selectEvent = new Action(DoOption1);
+                        selectEvent = DoOption1;
                     }
                     else if( i == 1 )
                     {
-                        selectEvent = new Action(DoOption2);
+                        selectEvent = DoOption2;
                     }
                     else
                     {
-                        selectEvent = new Action(DoOption3);
+                        selectEvent = DoOption3;
                     }
                     prompt.Add(optionBoxSelected[i].Actor, optionBox[i].Actor, selectEvent, null, selectEvent);
                 }
@@ -2936,28 +2926,28 @@ namespace TileGame
                     for(int i = 0; i < command.Parameters.Count; i++)
                     {
                         bool wanted = !command.Not[i];
-                        bool theActual;
+                        bool actual;
                         if( !tag.IsRegion && command.Parameters[i] == "on" )
                         {
-                            theActual = false;
+                            actual = false;
                             if( LevelMap.Grid[tag.I, tag.J] == LevelMap.GetTileByName("plate_down") )
                             {
-                                theActual = true;
+                                actual = true;
                             }
                         }
                         else if( !tag.IsRegion && command.Parameters[i] == "off" )
                         {
-                            theActual = true;
+                            actual = true;
                             if( LevelMap.Grid[tag.I, tag.J] == LevelMap.GetTileByName("plate_down") )
                             {
-                                theActual = false;
+                                actual = false;
                             }
                         }
                         else
                         {
-                            theActual = tagSet.Contains(command.Parameters[i]);
+                            actual = tagSet.Contains(command.Parameters[i]);
                         }
-                        if( wanted != theActual )
+                        if( wanted != actual )
                         {
                             tag.ConditionCheck = false;
                             break;
@@ -3335,9 +3325,9 @@ namespace TileGame
         /// </summary>
         private void OpenGates(float x, float y)
         {
-            int fuyuTileX = (int)(x / LevelMap.TileMap.TileWidth);
-            int fuyuTileY = (int)(y / LevelMap.TileMap.TileHeight);
-            OpenGates(fuyuTileX, fuyuTileY);
+            int tileI = (int)(x / LevelMap.TileMap.TileWidth);
+            int tileJ = (int)(y / LevelMap.TileMap.TileHeight);
+            OpenGates(tileI, tileJ);
         }
         private void OpenGates(int tileI, int tileJ)
         {
@@ -3354,9 +3344,9 @@ namespace TileGame
         }
         private void CloseGates(float x, float y)
         {
-            int fuyuTileX = (int)(x / LevelMap.TileMap.TileWidth);
-            int fuyuTileY = (int)(y / LevelMap.TileMap.TileHeight);
-            CloseGates(fuyuTileX, fuyuTileY);
+            int tileI = (int)(x / LevelMap.TileMap.TileWidth);
+            int tileJ = (int)(y / LevelMap.TileMap.TileHeight);
+            CloseGates(tileI, tileJ);
         }
         private void CloseGates(int tileI, int tileJ)
         {
@@ -3488,15 +3478,15 @@ namespace TileGame
                         }
                     }
                 }
-                foreach(Region tag in LevelMap.Regions)
+                foreach(Region innerRegion in LevelMap.Regions)
                 {
-                    if( tag.Tag.Name.Contains("puzzle") )
+                    if( innerRegion.Tag.Name.Contains("puzzle") )
                     {
                         continue;
                     }
-                    if( tag.X >= region.X && tag.X + tag.Width <= region.X + region.Width && tag.Y >= region.Y && tag.Y + tag.Height <= region.Y + region.Height )
+                    if( innerRegion.X >= region.X && innerRegion.X + innerRegion.Width <= region.X + region.Width && innerRegion.Y >= region.Y && innerRegion.Y + innerRegion.Height <= region.Y + region.Height )
                     {
-                        tag.Tag.Reset();
+                        innerRegion.Tag.Reset();
                     }
                 }
             }
@@ -3508,12 +3498,12 @@ namespace TileGame
                     lamp.Lifespan = 0;
                 }
             }
-            List<Tag> ash;
-            if( LevelMap.TagSearch.TryGetValue(currentPuzzle + "-respawn", out ash) )
+            List<Tag> respawn;
+            if( LevelMap.TagSearch.TryGetValue(currentPuzzle + "-respawn", out respawn) )
             {
                 // The respawn uses 32 px tiles directly.
-                player.X = ash[0].I * 32;
-                player.Y = ash[0].J * 32;
+                player.X = respawn[0].I * 32;
+                player.Y = respawn[0].J * 32;
             }
             if( fuyu.Following )
             {
@@ -3671,9 +3661,9 @@ namespace TileGame
             CollisionBox box = entity.Actor.Sprite.CollisionBox;
             float cx = entity.X + ( box.Left + box.Right ) / 2;
             float cy = entity.Y + ( box.Top + box.Bottom ) / 2;
-            int E = (int)( cx / LevelMap.TileMap.TileWidth );
-            int F = (int)( cy / LevelMap.TileMap.TileHeight );
-            if( E == i && F == j )
+            int tileI = (int)( cx / LevelMap.TileMap.TileWidth );
+            int tileJ = (int)( cy / LevelMap.TileMap.TileHeight );
+            if( tileI == i && tileJ == j )
             {
                 return true;
             }
@@ -3688,9 +3678,9 @@ namespace TileGame
             CollisionBox box = entity.Actor.Sprite.CollisionBox;
             float cx = entity.X + ( box.Left + box.Right ) / 2;
             float cy = entity.Y + ( box.Top + box.Bottom ) / 2;
-            float instantCX = entity.OldX + ( box.Left + box.Right ) / 2;
-            float instantCY = entity.OldY + ( box.Top + box.Bottom ) / 2;
-            if( instantCX >= region.X && instantCX < region.X + region.Width && instantCY >= region.Y && instantCY < region.Y + region.Height )
+            float oldCX = entity.OldX + ( box.Left + box.Right ) / 2;
+            float oldCY = entity.OldY + ( box.Top + box.Bottom ) / 2;
+            if( oldCX >= region.X && oldCX < region.X + region.Width && oldCY >= region.Y && oldCY < region.Y + region.Height )
             {
                 return false;
             }
@@ -3743,18 +3733,18 @@ namespace TileGame
         private void CreateTempLevelMap()
         {
             tempLevelMap = new LevelMap();
-            int[,] G = new int[LevelMap.GridWidth, LevelMap.GridHeight];
-            int[,] E = new int[LevelMap.GridWidth, LevelMap.GridHeight];
+            int[,] grid = new int[LevelMap.GridWidth, LevelMap.GridHeight];
+            int[,] entities = new int[LevelMap.GridWidth, LevelMap.GridHeight];
             for(int i = 0; i < LevelMap.GridWidth; i++)
             {
                 for(int j = 0; j < LevelMap.GridHeight; j++)
                 {
-                    G[i, j] = LevelMap.Grid[i, j];
-                    E[i, j] = LevelMap.EntityGrid[i, j];
+                    grid[i, j] = LevelMap.Grid[i, j];
+                    entities[i, j] = LevelMap.EntityGrid[i, j];
                 }
             }
-            tempLevelMap.Grid = G;
-            tempLevelMap.EntityGrid = E;
+            tempLevelMap.Grid = grid;
+            tempLevelMap.EntityGrid = entities;
         }
         /// <summary>
         /// Shows an arrow on the screen edge when the boss is off screen. The arrow is on the side
@@ -3765,36 +3755,36 @@ namespace TileGame
             bossPointer.Visible = true;
             float relX = target.X - Camera.X + DisplayManager.GameWidth / 2 + 16;
             float relY = target.Y - Camera.Y + DisplayManager.GameHeight / 2 + 16;
-            float oodY = 0;
-            float oodX2 = 0;
-            float oodX = 0;
-            float oodY2 = 0;
+            float overTop = 0;
+            float overRight = 0;
+            float overLeft = 0;
+            float overBottom = 0;
             if( relX < 0 )
             {
-                oodX = -relX;
+                overLeft = -relX;
             }
             if( relX >= DisplayManager.GameWidth )
             {
-                oodX2 = relX - DisplayManager.GameWidth;
+                overRight = relX - DisplayManager.GameWidth;
             }
             if( relY < 0 )
             {
-                oodY = -relY;
+                overTop = -relY;
             }
             if( relY >= DisplayManager.GameHeight )
             {
-                oodY2 = relY - DisplayManager.GameHeight;
+                overBottom = relY - DisplayManager.GameHeight;
             }
-            if( oodX == 0 && oodX2 == 0 && oodY == 0 && oodY2 == 0 )
+            if( overLeft == 0 && overRight == 0 && overTop == 0 && overBottom == 0 )
             {
                 bossPointer.Visible = false;
                 return;
             }
-            if( Math.Max( oodX, oodX2 ) > Math.Max( oodY, oodY2 ) )
+            if( Math.Max( overLeft, overRight ) > Math.Max( overTop, overBottom ) )
             {
                 bossPointer.Actor.AnimationName = "horizontal";
                 bossPointer.Y = Math.Min(Math.Max(relY, 8), DisplayManager.GameHeight - 8);
-                if( oodX > oodX2 )
+                if( overLeft > overRight )
                 {
                     bossPointer.X = 0;
                 }
@@ -3807,7 +3797,7 @@ namespace TileGame
             {
                 bossPointer.Actor.AnimationName = "vertical";
                 bossPointer.X = Math.Min(Math.Max(relX, 8), DisplayManager.GameWidth - 8);
-                if( oodY > oodY2 )
+                if( overTop > overBottom )
                 {
                     bossPointer.Y = 0;
                 }
@@ -3928,9 +3918,9 @@ namespace TileGame
             if( snowTimer > 0.2f / snowSpeed)
             {
                 snowTimer = 0;
-                float X = Camera.X + DisplayManager.GameWidth * 7 / 12;
-                float Y = rand.Next((int)Camera.Y - DisplayManager.GameHeight * 7 / 12, (int)Camera.Y + DisplayManager.GameHeight / 2);
-                Entity particle = new Entity(NewActor().SetTexture("snow").SetPosition(X, Y).SetLayer(7));
+                float x = Camera.X + DisplayManager.GameWidth * 7 / 12;
+                float y = rand.Next((int)Camera.Y - DisplayManager.GameHeight * 7 / 12, (int)Camera.Y + DisplayManager.GameHeight / 2);
+                Entity particle = new Entity(NewActor().SetTexture("snow").SetPosition(x, y).SetLayer(7));
                 // The speed factor snowSpeed*1.5-1 is 0.5 at speed 1 and 2 at speed 2.
                 particle.VX = -((float)rand.NextDouble() * 3 + 2) * 100 * (snowSpeed * 1.5f - 1);
                 particle.VY = 12;
